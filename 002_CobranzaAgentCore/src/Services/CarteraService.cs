@@ -324,7 +324,7 @@ public class CarteraService : ICarteraService
             Contacto = null,
             LimiteCredito = DbTypeConverter.ToDecimal(clienteResult.LimiteCredito),
             DiasCredito = DbTypeConverter.ToInt32(clienteResult.DiasCredito),
-            Status = DbTypeConverter.ToString(clienteResult.StatusChar) == "A" ? StatusCliente.Activo : StatusCliente.Inactivo
+            Status = DbTypeConverter.ToString(clienteResult.StatusChar) == "A" ? StatusCliente.Activo : StatusCliente.Baja
         };
 
         // Obtener facturas pendientes

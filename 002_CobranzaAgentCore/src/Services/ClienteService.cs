@@ -211,7 +211,7 @@ public class ClienteService : IClienteService
             Contacto = null,
             LimiteCredito = DbTypeConverter.ToDecimal(datosRaw.LimiteCredito),
             DiasCredito = DbTypeConverter.ToInt32(datosRaw.DiasCredito),
-            Status = DbTypeConverter.ToString(datosRaw.StatusChar) == "A" ? StatusCliente.Activo : StatusCliente.Inactivo
+            Status = DbTypeConverter.ToString(datosRaw.StatusChar) == "A" ? StatusCliente.Activo : StatusCliente.Baja
         };
 
         return cliente;

@@ -35,5 +35,5 @@ public interface ISyncEngine
     /// <summary>
     /// Intenta registrar el agente con el código de vinculación.
     /// </summary>
-    Task<(bool Success, string Message)> TryRegisterAsync(string linkCode, CancellationToken ct = default);
+    Task<(bool success, string? error)> TryRegisterAsync(string linkCode, CancellationToken ct = default);
 }

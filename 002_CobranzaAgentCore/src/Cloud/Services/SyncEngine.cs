@@ -251,13 +251,18 @@ public class SyncEngine : ISyncEngine, IDisposable
                 fullSync ? "COMPLETO" : "DELTA",
                 empresas.Count);
 
+            // A delta cycle detects changes once for every company: the detector moves its
+            // baseline forward on each call, so a second call would no longer see them.
+            var changes = fullSync ? null : await _changeDetector.DetectChangesAsync(ct);
+
             foreach (var empresa in empresas)
             {
                 // Cancellation stops before the next company; a company already in progress
                 // receives the token and may finish or throw.
                 if (ct.IsCancellationRequested) break;
 
-                await SyncEmpresaAsync(empresa.Id, fullSync, ct);
+                await SyncEmpresaAsync(empresa.Id, fullSync, ct,
+                    changes?.EmpresasConCambios.FirstOrDefault(e => e.EmpresaId == empresa.Id));
             }
         }
         finally
@@ -272,7 +277,8 @@ public class SyncEngine : ISyncEngine, IDisposable
     /// <summary>
     /// Sincroniza la cartera de una empresa específica.
     /// </summary>
-    private async Task SyncEmpresaAsync(string empresaId, bool fullSync, CancellationToken ct)
+    private async Task SyncEmpresaAsync(string empresaId, bool fullSync, CancellationToken ct,
+        EmpresaChanges? empresaChanges = null)
     {
         var stopwatch = Stopwatch.StartNew();
 
@@ -281,13 +287,8 @@ public class SyncEngine : ISyncEngine, IDisposable
             // Verificar si hay cambios (si no es full sync)
             if (!fullSync)
             {
-                // Change detection runs once per company inside the delta loop, so a delta cycle
-                // over N companies calls DetectChangesAsync N times. A company missing from
-                // EmpresasConCambios is treated as unchanged and skipped.
-                var changes = await _changeDetector.DetectChangesAsync(ct);
-                var empresaChanges = changes.EmpresasConCambios
-                    .FirstOrDefault(e => e.EmpresaId == empresaId);
-
+                // The delta cycle hands each company its entry from one detection. A company
+                // missing from EmpresasConCambios is treated as unchanged and skipped.
                 if (empresaChanges == null || !empresaChanges.HasChanges)
                 {
                     _logger.LogDebug("Sin cambios en empresa {EmpresaId}", empresaId);
@@ -297,12 +298,14 @@ public class SyncEngine : ISyncEngine, IDisposable
                 _logger.LogInformation(
                     "Cambios detectados en {EmpresaId}: +{Nuevas}, ~{Mod}, -{Del}",
                     empresaId,
-                    empresaChanges.FacturasNuevas,
+                    empresaChanges.NuevasFacturas,
                     empresaChanges.FacturasModificadas,
                     empresaChanges.FacturasEliminadas);
             }
 
             using var scope = _scopeFactory.CreateScope();
+            // The services are the cached ones; an upload must carry what the database holds now.
+            scope.ServiceProvider.GetService<ICacheManager>()?.InvalidateForEmpresas([empresaId]);
             var carteraService = scope.ServiceProvider.GetRequiredService<ICarteraService>();
             var clienteService = scope.ServiceProvider.GetRequiredService<IClienteService>();
 
@@ -313,7 +316,7 @@ public class SyncEngine : ISyncEngine, IDisposable
             var antiguedad = await carteraService.ObtenerAnalisisAntiguedadAsync(empresaId);
 
             // Construir payload de sync
-            var clientes = await clienteService.ObtenerClientesConSaldoAsync(empresaId, pageSize: 1000);
+            var clientes = await clienteService.ObtenerClientesConSaldoAsync(empresaId, limite: 1000);
             var clientesSync = new List<ClienteSync>();
             
             foreach (var cliente in clientes.Items)
@@ -368,6 +371,12 @@ public class SyncEngine : ISyncEngine, IDisposable
                 LastSyncSuccess = response.Success,
                 LastError = response.ErrorMessage
             });
+
+            // The next delta cycle compares against what this sync sent.
+            if (response.Success)
+            {
+                await _changeDetector.RefreshSnapshotAsync(empresaId, ct);
+            }
 
             stopwatch.Stop();
             _logger.LogInformation(

@@ -1,0 +1,16 @@
+/* Sample rows for the stand-in company database, so a hand run of the agent has data to serve.
+   Dates are relative to the day the database is created. */
+INSERT INTO PARAM_DATOSEMP01 (RFC) VALUES ('EDE010101AB1');
+
+INSERT INTO CLIE01 VALUES ('C001', 'Comercial del Norte SA', 'CNO990101AA1', 'pagos@norte.example;conta@norte.example', '8180000001', 50000, 30, 'A');
+INSERT INTO CLIE01 VALUES ('C002', 'Distribuidora Sur SA', 'DSU990101BB2', 'cxp@sur.example', '3330000002', 20000, 15, 'A');
+INSERT INTO CLIE01 VALUES ('C003', 'Cliente Dado de Baja', 'CDB990101CC3', NULL, NULL, 0, 0, 'B');
+
+INSERT INTO CUEN_M01 VALUES ('C001', 'F-1001', 'F-1001', 'C', 'A', 10000, CURRENT_DATE - 60, CURRENT_DATE - 45, 1);
+INSERT INTO CUEN_M01 VALUES ('C001', 'F-1002', 'F-1002', 'C', 'A', 5000, CURRENT_DATE - 10, CURRENT_DATE + 20, 1);
+INSERT INTO CUEN_M01 VALUES ('C002', 'F-2001', 'F-2001', 'C', 'A', 8000, CURRENT_DATE - 120, CURRENT_DATE - 100, 1);
+INSERT INTO CUEN_M01 VALUES ('C002', 'F-2002', 'F-2002', 'C', 'A', 3000, CURRENT_DATE - 30, CURRENT_DATE - 15, 2);
+INSERT INTO CUEN_M01 VALUES ('C003', 'F-3001', 'F-3001', 'C', 'A', 1500, CURRENT_DATE - 40, CURRENT_DATE - 10, 1);
+
+INSERT INTO CUEN_DET01 VALUES ('C001', 'F-1001', 'A', 4000);
+INSERT INTO CUEN_DET01 VALUES ('C002', 'F-2002', 'A', 3000);
