@@ -16,11 +16,15 @@ public sealed class Agent : WebApplicationFactory<Program>
 
     public Agent(Dictionary<string, string?> settings) => _settings = settings;
 
-    /// <summary>An agent serving the given companies (id, database path) from the fixture.</summary>
+    /// <summary>
+    /// An agent serving the given companies (id, database path) from the fixture. It starts
+    /// unlinked: the cloud state file, which every agent shares, is removed.
+    /// </summary>
     public static Agent Con(ErpDatabase erp, params string[] empresas) => Con(erp, new Dictionary<string, string?>(), empresas);
 
     public static Agent Con(ErpDatabase erp, Dictionary<string, string?> extra, params string[] empresas)
     {
+        File.Delete(StatePath);
         var settings = new Dictionary<string, string?>
         {
             ["CobranzaAgent:ApiKey"] = ApiKey,
