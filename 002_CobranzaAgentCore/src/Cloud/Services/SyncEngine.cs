@@ -305,7 +305,7 @@ public class SyncEngine : ISyncEngine, IDisposable
 
             using var scope = _scopeFactory.CreateScope();
             // The services are the cached ones; an upload must carry what the database holds now.
-            scope.ServiceProvider.GetService<ICacheManager>()?.InvalidateForEmpresas([empresaId]);
+            scope.ServiceProvider.GetRequiredService<ICacheManager>().InvalidateForEmpresas([empresaId]);
             var carteraService = scope.ServiceProvider.GetRequiredService<ICarteraService>();
             var clienteService = scope.ServiceProvider.GetRequiredService<IClienteService>();
 
