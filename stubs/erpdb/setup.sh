@@ -1,7 +1,8 @@
 #!/usr/bin/env bash
 # Sets up the stand-in for the ERP's company database on this machine: Debian's Firebird 3 server
-# (installed when missing, started without systemd), SYSDBA's password set to the one the agent's
-# ConexionConfig defaults to, and company 01 created from schema.sql and seed.sql at
+# (installed when missing, started without systemd), its client library loadable as libfbembed.so
+# for the embedded engine, SYSDBA's password set to the one the agent's ConexionConfig defaults to,
+# and company 01 created from schema.sql and seed.sql at
 #   <dir>/Empresa01/Datos/SAE90EMPRE01.FDB
 # the layout EmpresaDiscoveryService looks for under DirectorioAspel.
 # Usage: stubs/erpdb/setup.sh [dir]    (dir defaults to /var/lib/firebird/3.0/data/aspel)
@@ -15,6 +16,11 @@ if ! command -v fbguard >/dev/null 2>&1 && [ ! -x /usr/sbin/fbguard ]; then
   apt-get update -qq
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq firebird3.0-server firebird3.0-utils >/dev/null
 fi
+
+# The client library carries the embedded engine; the Firebird client opens it (ServerType=1) as fbembed.
+client="$(dpkg -L libfbclient2 | grep -E '^/usr/lib/[^/]+/libfbclient\.so\.2$' | head -n 1)"
+ln -sf libfbclient.so.2 "$(dirname "$client")/libfbembed.so"
+ldconfig
 
 if ! (exec 3<>/dev/tcp/127.0.0.1/3050) 2>/dev/null; then
   mkdir -p /run/firebird3.0

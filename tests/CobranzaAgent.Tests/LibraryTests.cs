@@ -3,6 +3,7 @@ using CobranzaAgent.Core.Cloud.Services;
 using CobranzaAgent.Core.Infrastructure;
 using CobranzaAgent.Core.Services;
 using CobranzaAgent.Tests.Support;
+using FirebirdSql.Data.FirebirdClient;
 using Microsoft.Extensions.Logging.Abstractions;
 
 namespace CobranzaAgent.Tests;
@@ -50,6 +51,10 @@ public class LibraryTests(ErpDatabase erp)
         Assert.Equal("masterkey", service.Descifrar(cifrado));
         Assert.Equal(string.Empty, service.Descifrar(service.Cifrar("")));
 
+        // The embedded engine opens only a file that the server does not hold: release the fixture's connections first.
+        var ruta = erp.CrearEmpresa("07");
+        FbConnection.ClearAllPools();
+        Assert.True(await service.ProbarCredencialesFirebirdDefaultAsync(ruta));
         Assert.False(await service.ProbarCredencialesFirebirdDefaultAsync(Path.Combine(erp.Directorio, "no-existe.fdb")));
         Assert.False(await service.ProbarCredencialesSqlAsync("127.0.0.1,9", "Aspel", "sa", "x"));
         Assert.False(await service.ProbarWindowsAuthAsync("127.0.0.1,9", "Aspel"));
