@@ -65,6 +65,11 @@ public class CarteraTests(ErpDatabase erp)
         Assert.Equal(0, hoy.GetProperty("diasVencido").GetInt32());
         Assert.False(hoy.GetProperty("estaVencida").GetBoolean());
         Assert.Equal("MXN", hoy.GetProperty("monedaDescripcion").GetString());
+
+        string Primera(JsonElement pagina) => pagina.GetProperty("items")[0].GetProperty("noFactura").GetString()!;
+        var menorSaldo = await client.GetFromJsonAsync<JsonElement>("/api/empresas/01/cartera/pendiente?ordenarPor=saldo&direccion=ASC&limite=1");
+        var mayorSaldo = await client.GetFromJsonAsync<JsonElement>("/api/empresas/01/cartera/pendiente?ordenarPor=saldo&limite=1");
+        Assert.Equal(("F0", "G1"), (Primera(menorSaldo), Primera(mayorSaldo)));
     }
 
     [Fact]

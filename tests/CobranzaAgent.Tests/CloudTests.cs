@@ -15,16 +15,16 @@ public class CloudTests(ErpDatabase erp)
         await client.PostAsJsonAsync("/api/setup/link", new { linkCode = code });
 
     /// <summary>
-    /// Waits for the agent's syncs to finish with company 01 saved, so that nothing of this agent
-    /// writes the shared state file after the test.
+    /// Waits for the agent's syncs to finish with the company (01 unless named) saved, so that
+    /// nothing of this agent writes the shared state file after the test.
     /// </summary>
-    private static Task Quieto(Agent agent) => Agent.Esperar(async () =>
+    private static Task Quieto(Agent agent, string empresa = "01", int segundos = 20) => Agent.Esperar(async () =>
         !agent.Services.GetRequiredService<ISyncEngine>().IsSyncing
-        && await agent.Services.GetRequiredService<IStateStore>().GetEmpresaStateAsync("01") != null, q => q);
+        && await agent.Services.GetRequiredService<IStateStore>().GetEmpresaStateAsync(empresa) != null, q => q, segundos);
 
     private static async Task Vincular(Agent agent, string code)
     {
-        Assert.Equal(HttpStatusCode.OK, (await Link(agent.CreateClient(), code)).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await Link(agent.Cliente(), code)).StatusCode);
         await Quieto(agent);
     }
 
@@ -36,7 +36,7 @@ public class CloudTests(ErpDatabase erp)
     {
         await using var cloud = await CloudStub.Start("ABC123");
         await using var agent = Agent.Con(erp, cloud.Settings(), "01");
-        var client = agent.CreateClient();
+        var client = agent.Cliente();
 
         var blanco = await Link(client, " ");
         Assert.Equal(HttpStatusCode.BadRequest, blanco.StatusCode);
@@ -55,7 +55,7 @@ public class CloudTests(ErpDatabase erp)
     {
         await using var cloud = await CloudStub.Start("ABC123");
         await using var agent = Agent.Con(erp, cloud.Settings(), "01");
-        var client = agent.CreateClient();
+        var client = agent.Cliente();
 
         var pagina = await client.GetAsync("/setup");
         Assert.Equal("text/html", pagina.Content.Headers.ContentType?.MediaType);
@@ -78,7 +78,7 @@ public class CloudTests(ErpDatabase erp)
     {
         await using var cloud = await CloudStub.Start("FRC123");
         await using var agent = Agent.Con(erp, cloud.Settings(), "01");
-        var client = agent.CreateClient();
+        var client = agent.Cliente();
 
         Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsync("/api/setup/force-sync", null)).StatusCode);
         await Vincular(agent, "FRC123");
@@ -122,7 +122,7 @@ public class CloudTests(ErpDatabase erp)
     {
         await using var cloud = await CloudStub.Start("DGN123");
         await using var agent = Agent.Con(erp, cloud.Settings(), "01");
-        var client = agent.CreateClient();
+        var client = agent.Cliente();
         await Vincular(agent, "DGN123");
 
         var diagnostico = (await client.GetFromJsonAsync<JsonElement>("/api/setup/diagnose")).GetProperty("diagnostics");
@@ -143,7 +143,7 @@ public class CloudTests(ErpDatabase erp)
         var cloud = await CloudStub.Start("UNL111");
         var url = cloud.Url;
         await using var agent = Agent.Con(erp, cloud.Settings(), "01");
-        var client = agent.CreateClient();
+        var client = agent.Cliente();
         await Vincular(agent, "UNL111");
         await cloud.DisposeAsync();
 
@@ -167,6 +167,7 @@ public class CloudTests(ErpDatabase erp)
         await using var cloud = await CloudStub.Start("DLT123");
         await using var agent = Agent.Con(erp, cloud.Settings(("Cloud:LinkCode", "DLT123"),
             ("Cloud:SyncIntervalMinutes", "1"), ("Cloud:HeartbeatIntervalMinutes", "1")), "01", "02");
+        var inicio = DateTime.UtcNow;
         agent.StartServer();
         await Quieto(agent);
         Assert.Equal(2, cloud.Store.Uploads.Count);
@@ -178,7 +179,30 @@ public class CloudTests(ErpDatabase erp)
         await Quieto(agent);
         var subida = Assert.Single(delta);
         Assert.Equal(("02", 500m), (subida.EmpresaId, subida.TotalCartera));
-        Assert.True(cloud.Store.Heartbeats > 0);
+        // The registration at start made the timers once: one heartbeat a minute, not two.
+        await Agent.Esperar(() => Task.FromResult(cloud.Store.Heartbeats), h => h > 1, segundos: 5);
+        Assert.InRange(cloud.Store.Heartbeats, 1, (int)(DateTime.UtcNow - inicio).TotalMinutes);
+    }
+
+    [Fact]
+    public async Task A_full_sync_uploads_every_customer_with_a_balance_past_the_first_thousand()
+    {
+        erp.CrearEmpresa("04");
+        erp.Ejecutar("04", @"EXECUTE BLOCK AS DECLARE i INTEGER = 0; BEGIN
+            WHILE (i < 1001) DO BEGIN
+                INSERT INTO CLIE04 (CLAVE, NOMBRE, STATUS) VALUES ('K' || :i, 'Cliente ' || :i, 'A');
+                INSERT INTO CUEN_M04 (CVE_CLIE, REFER, NO_FACTURA, TIPO_MOV, STATUS, IMPORTE, FECHA_APLI, FECHA_VENC, NUM_MONED)
+                    VALUES ('K' || :i, 'R' || :i, 'R' || :i, 'C', 'A', 10, CURRENT_DATE, CURRENT_DATE, 1);
+                i = i + 1;
+            END
+        END");
+        await using var cloud = await CloudStub.Start("MIL123");
+        await using var agent = Agent.Con(erp, cloud.Settings(), "04");
+        Assert.Equal(HttpStatusCode.OK, (await Link(agent.Cliente(), "MIL123")).StatusCode);
+        await Quieto(agent, "04", segundos: 120);
+
+        var subida = Assert.Single(cloud.UploadsDe("04"));
+        Assert.Equal((1001, 1001, 10010m), (subida.Clientes, subida.Facturas, subida.TotalCartera));
     }
 
     [Fact]
@@ -186,7 +210,7 @@ public class CloudTests(ErpDatabase erp)
     {
         await using var cloud = await CloudStub.Start("RFR123", tokenLifetimeSeconds: 60);
         await using var agent = Agent.Con(erp, cloud.Settings(), "01");
-        var client = agent.CreateClient();
+        var client = agent.Cliente();
         await Link(client, "RFR123");
         var store = agent.Services.GetRequiredService<IStateStore>();
         var primero = (await store.GetTokenAsync())!.AccessToken;

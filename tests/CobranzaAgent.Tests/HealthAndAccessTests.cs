@@ -59,6 +59,12 @@ public class HealthAndAccessTests(ErpDatabase erp)
         Assert.Equal(HttpStatusCode.Unauthorized, (await agent.CreateClient().GetAsync("/api/empresas")).StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, (await anonimo.GetAsync("/api/empresas/01/cartera/resumen")).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await conClave.GetAsync("/api/empresas")).StatusCode);
+
+        // Of the cloud link, only the page and its status are open without the key.
+        foreach (var ruta in new[] { "/api/setup/link", "/api/setup/unlink", "/api/setup/force-sync" })
+            Assert.Equal(HttpStatusCode.Unauthorized, (await agent.CreateClient().PostAsync(ruta, null)).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await agent.CreateClient().GetAsync("/api/setup/status")).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await agent.CreateClient().GetAsync("/setup")).StatusCode);
     }
 
     [Fact]

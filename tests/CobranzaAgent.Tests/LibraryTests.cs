@@ -61,7 +61,7 @@ public class LibraryTests(ErpDatabase erp)
     }
 
     [Fact]
-    public async Task JsonStateStore_starts_anew_when_the_state_file_cannot_be_decrypted()
+    public async Task JsonStateStore_starts_anew_when_the_state_file_cannot_be_decrypted_but_keeps_a_locked_one()
     {
         Directory.CreateDirectory(Path.GetDirectoryName(Agent.StatePath)!);
         await File.WriteAllBytesAsync(Agent.StatePath, new byte[64]);
@@ -71,5 +71,11 @@ public class LibraryTests(ErpDatabase erp)
         Assert.Null(await store.GetTokenAsync());
         Assert.True(Guid.TryParse(await store.GetInstallationIdAsync(), out _));
         Assert.Null(await new JsonStateStore(NullLogger<JsonStateStore>.Instance).GetLinkCodeAsync());
+
+        // A file that another process holds open is an error to the caller, and stays as it was.
+        var guardado = await File.ReadAllBytesAsync(Agent.StatePath);
+        using (File.Open(Agent.StatePath, FileMode.Open, FileAccess.Read, FileShare.None))
+            await Assert.ThrowsAsync<IOException>(() => new JsonStateStore(NullLogger<JsonStateStore>.Instance).GetTokenAsync());
+        Assert.Equal(guardado, await File.ReadAllBytesAsync(Agent.StatePath));
     }
 }

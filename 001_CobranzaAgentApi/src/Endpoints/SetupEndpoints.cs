@@ -19,15 +19,15 @@ public static class SetupEndpoints
             .ExcludeFromDescription()
             .AllowAnonymous();
 
-        // API Endpoints
+        // API Endpoints: only the status is anonymous; the rest need the X-API-Key header.
         var api = app.MapGroup("/api/setup")
             .WithTags("Setup")
-            .WithOpenApi()
-            .AllowAnonymous();
+            .WithOpenApi();
 
         api.MapGet("/status", GetCloudStatus)
             .WithName("GetCloudStatus")
-            .WithSummary("Obtiene el estado de conexión con el Cloud");
+            .WithSummary("Obtiene el estado de conexión con el Cloud")
+            .AllowAnonymous();
 
         api.MapPost("/link", LinkWithCloud)
             .WithName("LinkWithCloud")
@@ -658,6 +658,11 @@ public static class SetupEndpoints
                 </div>
             </div>
 
+            <div class=""form-group"">
+                <label for=""apiKey"">API Key del agente</label>
+                <input type=""password"" id=""apiKey"" class=""code-input"" style=""font-size: 16px; letter-spacing: normal;"" autocomplete=""off"">
+            </div>
+
             <div id=""linkForm"">
                 <div class=""form-group"" id=""codeInputGroup"">
                     <label for=""linkCode"">Codigo de Vinculacion</label>
@@ -821,7 +826,7 @@ public static class SetupEndpoints
             try {
                 const res = await fetch('/api/setup/link', {
                     method: 'POST',
-                    headers: { 'Content-Type': 'application/json' },
+                    headers: { 'Content-Type': 'application/json', 'X-API-Key': document.getElementById('apiKey').value },
                     body: JSON.stringify({ linkCode: code })
                 });
 
@@ -871,7 +876,7 @@ public static class SetupEndpoints
             try {
                 const res = await fetch('/api/setup/unlink', {
                     method: 'POST',
-                    headers: { 'Content-Type': 'application/json' }
+                    headers: { 'Content-Type': 'application/json', 'X-API-Key': document.getElementById('apiKey').value }
                 });
 
                 const data = await res.json();

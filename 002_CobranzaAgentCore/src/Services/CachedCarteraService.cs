@@ -188,6 +188,9 @@ public class CachedCarteraService : ICarteraService
             // 50 is treated as the default page size here; a different default in the inner
             // service would make the keys match different result sets.
             if (filtros.Limite != 50) filtroParts.Add($"l{filtros.Limite}");
+            // The order picks which rows a page holds.
+            if (!string.IsNullOrEmpty(filtros.OrdenarPor)) filtroParts.Add($"s{filtros.OrdenarPor}");
+            if (!string.IsNullOrEmpty(filtros.Direccion)) filtroParts.Add($"d{filtros.Direccion}");
 
             if (filtroParts.Count > 0)
             {

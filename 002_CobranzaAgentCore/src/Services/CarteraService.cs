@@ -86,10 +86,12 @@ public class CarteraService : ICarteraService
         _logger.LogDebug("SQL ObtenerResumenAsync para empresa {EmpresaId}:\n{Sql}", empresaId, sql);
 
         var result = await connection.QueryFirstOrDefaultAsync(sql, new { Moneda = moneda });
-        // Dapper returns the untyped row as an IDictionary. With no row, an empty dictionary makes
-        // every TryGetValue miss, so each field gets the converter's value for null.
+        // Dapper returns the untyped row as an IDictionary keyed by the aliases as the engine
+        // returns them: upper case on Firebird, as written on SQL Server, so the keys are matched
+        // ignoring case. With no row, an empty dictionary makes every TryGetValue miss, so each
+        // field gets the converter's value for null.
         IDictionary<string, object> fila = result != null
-            ? (IDictionary<string, object>)result
+            ? new Dictionary<string, object>((IDictionary<string, object>)result, StringComparer.OrdinalIgnoreCase)
             : new Dictionary<string, object>();
 
         // Moneda 2 maps to USD. Every other value, including null (no currency filter), is
@@ -213,7 +215,7 @@ public class CarteraService : ICarteraService
         {
             "factura" => "NoFactura",
             "cliente" => "ClaveCliente",
-            "saldo" => "(Cargo - Pagado)",
+            "saldo" => "(m.IMPORTE - COALESCE(pagos.total_pagado, 0))",
             "fecha" => "FechaFactura",
             _ => dialect.DiferenciaDias(dialect.FechaActual(), "m.FECHA_VENC") ?? ""
         };
@@ -398,10 +400,11 @@ public class CarteraService : ICarteraService
         using var connection = _connectionFactory.CrearConexion(empresa);
         await ((DbConnection)connection).OpenAsync();
 
-        // If no row comes back, all buckets fall back to the converter's result for null.
+        // If no row comes back, all buckets fall back to the converter's result for null. The
+        // aliases' case differs by engine, so the keys are matched ignoring case.
         var result = await connection.QueryFirstOrDefaultAsync(sql, new { Moneda = moneda });
         IDictionary<string, object> fila = result != null
-            ? (IDictionary<string, object>)result
+            ? new Dictionary<string, object>((IDictionary<string, object>)result, StringComparer.OrdinalIgnoreCase)
             : new Dictionary<string, object>();
 
         var resultado = new AnalisisAntiguedad

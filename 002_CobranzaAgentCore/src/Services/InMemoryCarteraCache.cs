@@ -61,8 +61,8 @@ public class InMemoryCarteraCache : ICarteraCache
                 return Task.FromResult(entry.Value as T);
             }
 
-            // Expirada, eliminar
-            _cache.TryRemove(key, out _);
+            // Expirada, eliminar: only this entry, not one set for the key meanwhile
+            _cache.TryRemove(KeyValuePair.Create(key, entry));
         }
 
         Interlocked.Increment(ref _misses);

@@ -71,7 +71,7 @@ public sealed class ErpDatabase : IDisposable
         Ejecutar(numero, $"INSERT INTO CUEN_DET{numero} (CVE_CLIE, REFER, TIPO_MOV, IMPORTE) VALUES (@Cliente, @Refer, 'A', @Importe)",
             ("Cliente", cliente), ("Refer", refer), ("Importe", importe));
 
-    private void Ejecutar(string numero, string sql, params (string Nombre, object Valor)[] parametros)
+    public void Ejecutar(string numero, string sql, params (string Nombre, object Valor)[] parametros)
     {
         using var connection = new FbConnection(ConnectionString(Ruta(numero)));
         connection.Open();

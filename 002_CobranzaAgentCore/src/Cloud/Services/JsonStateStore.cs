@@ -195,7 +195,9 @@ public class JsonStateStore : IStateStore
             await SaveStateAsync(_state);
             return _state;
         }
-        catch (Exception ex)
+        // An I/O or access error leaves the file as it is and reaches the caller; the next read
+        // tries the file again.
+        catch (Exception ex) when (ex is not IOException and not UnauthorizedAccessException)
         {
             _logger.LogError(ex, "Error cargando estado, creando nuevo");
             _state = new SyncStateRoot

@@ -119,9 +119,10 @@ public class SyncEngine : ISyncEngine, IDisposable
             var heartbeatInterval = TimeSpan.FromMinutes(_cloudConfig.HeartbeatIntervalMinutes);
 
             // Both timers fire first after one full interval, not immediately; the initial full
-            // sync just above covers the first upload.
-            _syncTimer = new Timer(OnSyncTimerElapsed, null, syncInterval, syncInterval);
-            _heartbeatTimer = new Timer(OnHeartbeatTimerElapsed, null, heartbeatInterval, heartbeatInterval);
+            // sync just above covers the first upload. A registration at start has made them
+            // already, and they are kept.
+            _syncTimer ??= new Timer(OnSyncTimerElapsed, null, syncInterval, syncInterval);
+            _heartbeatTimer ??= new Timer(OnHeartbeatTimerElapsed, null, heartbeatInterval, heartbeatInterval);
 
             _logger.LogInformation(
                 "SyncEngine iniciado. Sync cada {SyncMin} min, heartbeat cada {HbMin} min",
@@ -315,8 +316,11 @@ public class SyncEngine : ISyncEngine, IDisposable
             // Obtener antigüedad gerencial (corte anual) para alimentar el dashboard del cloud
             var antiguedad = await carteraService.ObtenerAnalisisAntiguedadAsync(empresaId);
 
-            // Construir payload de sync
+            // Construir payload de sync, with every customer that has a balance: past a first page
+            // of 1000 they are read again in one page of the total.
             var clientes = await clienteService.ObtenerClientesConSaldoAsync(empresaId, limite: 1000);
+            if (clientes.Total > clientes.Items.Count)
+                clientes = await clienteService.ObtenerClientesConSaldoAsync(empresaId, limite: clientes.Total);
             var clientesSync = new List<ClienteSync>();
             
             foreach (var cliente in clientes.Items)
