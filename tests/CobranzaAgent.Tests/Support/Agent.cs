@@ -24,7 +24,7 @@ public sealed class Agent : WebApplicationFactory<Program>
 
     public static Agent Con(ErpDatabase erp, Dictionary<string, string?> extra, params string[] empresas)
     {
-        File.Delete(StatePath);
+        if (File.Exists(StatePath)) File.Delete(StatePath);
         var settings = new Dictionary<string, string?>
         {
             ["CobranzaAgent:ApiKey"] = ApiKey,
