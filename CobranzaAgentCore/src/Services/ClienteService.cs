@@ -136,7 +136,7 @@ public class ClienteService : IClienteService
         // The connection is cast to DbConnection so that OpenAsync can be awaited; the cast throws
         // InvalidCastException if the factory returns a connection type that does not derive from
         // DbConnection.
-        await ((DbConnection)(object)connection).OpenAsync();
+        await ((DbConnection)connection).OpenAsync();
 
         // The count and the page are two separate statements on one connection with no shared
         // transaction, so a change between them can make Total disagree with the rows that come
@@ -184,7 +184,7 @@ public class ClienteService : IClienteService
         _logger.LogDebug("Parámetro ClaveCliente: '{ClaveCliente}'", claveCliente.Trim());
 
         using var connection = _connectionFactory.CrearConexion(empresaConfig);
-        await ((DbConnection)(object)connection).OpenAsync();
+        await ((DbConnection)connection).OpenAsync();
 
         // Primero obtener los datos crudos para debug
         var datosRaw = await connection.QueryFirstOrDefaultAsync<dynamic>(sql, new { ClaveCliente = claveCliente.Trim() });
@@ -332,7 +332,7 @@ public class ClienteService : IClienteService
         }
 
         using var connection = _connectionFactory.CrearConexion(empresaConfig);
-        await ((DbConnection)(object)connection).OpenAsync();
+        await ((DbConnection)connection).OpenAsync();
 
         var clientes = await connection.QueryAsync<ClienteConSaldo>(
             sqlBase,
