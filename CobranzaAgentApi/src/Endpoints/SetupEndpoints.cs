@@ -112,8 +112,7 @@ public static class SetupEndpoints
 
     private static IResult GetSetupPage()
     {
-        var html = GetSetupHtml();
-        return Results.Content(html, "text/html");
+        return Results.Content(GetSetupHtml(), "text/html");
     }
 
     #endregion
@@ -125,19 +124,15 @@ public static class SetupEndpoints
         IStateStore stateStore)
     {
         var config = cloudConfig.Value;
-        var isRegistered = false;
-        string? connectorId = null;
 
         // Leer TokenState completo del StateStore (unico source of truth)
         var tokenState = await stateStore.GetTokenAsync();
-        isRegistered = tokenState != null && !string.IsNullOrEmpty(tokenState.AccessToken);
-        connectorId = tokenState?.ConnectorId;
 
         return Results.Ok(new
         {
             endpoint = config.Endpoint,
-            isRegistered,
-            connectorId,
+            isRegistered = tokenState != null && !string.IsNullOrEmpty(tokenState.AccessToken),
+            connectorId = tokenState?.ConnectorId,
             version = "2.1.1"
         });
     }

@@ -68,8 +68,7 @@ public class DpapiCredentialService : ICredentialService
                 IntegratedSecurity = true,
                 ConnectTimeout = 5
             };
-            var connString = builder.ConnectionString;
-            await using var connection = new SqlConnection(connString);
+            await using var connection = new SqlConnection(builder.ConnectionString);
             await connection.OpenAsync();
             return true;
         }
@@ -93,8 +92,7 @@ public class DpapiCredentialService : ICredentialService
                 Password = password,
                 ConnectTimeout = 5
             };
-            var connString = builder.ConnectionString;
-            await using var connection = new SqlConnection(connString);
+            await using var connection = new SqlConnection(builder.ConnectionString);
             await connection.OpenAsync();
             return true;
         }

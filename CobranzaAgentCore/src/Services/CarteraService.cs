@@ -407,7 +407,7 @@ public class CarteraService : ICarteraService
             ? new Dictionary<string, object>((IDictionary<string, object>)result, StringComparer.OrdinalIgnoreCase)
             : new Dictionary<string, object>();
 
-        var resultado = new AnalisisAntiguedad
+        return new AnalisisAntiguedad
         {
             Corriente = DbTypeConverter.ToDecimal(fila.TryGetValue("CORRIENTE", out var corriente) ? corriente : null),
             Rango1a30 = DbTypeConverter.ToDecimal(fila.TryGetValue("RANGO1A30", out var rango1a30) ? rango1a30 : null),
@@ -416,8 +416,6 @@ public class CarteraService : ICarteraService
             RangoMas90 = DbTypeConverter.ToDecimal(fila.TryGetValue("RANGOMAS90", out var rangoMas90) ? rangoMas90 : null),
             Moneda = moneda == 1 ? "MXN" : moneda == 2 ? "USD" : "MXN"
         };
-
-        return resultado;
     }
 
     /// <summary>

@@ -200,7 +200,7 @@ public class ClienteService : IClienteService
             (string?)datosRaw.Clave?.ToString() ?? "NULL", (string?)datosRaw.Nombre?.ToString() ?? "NULL", (string?)datosRaw.Rfc?.ToString() ?? "NULL");
 
         // Mapear manualmente para usar los convertidores de tipo
-        var cliente = new Cliente
+        return new Cliente
         {
             Clave = DbTypeConverter.ToStringRequired(datosRaw.Clave, claveCliente),
             Nombre = DbTypeConverter.ToStringRequired(datosRaw.Nombre, string.Empty),
@@ -213,8 +213,6 @@ public class ClienteService : IClienteService
             DiasCredito = DbTypeConverter.ToInt32(datosRaw.DiasCredito),
             Status = DbTypeConverter.ToString(datosRaw.StatusChar) == "A" ? StatusCliente.Activo : StatusCliente.Baja
         };
-
-        return cliente;
     }
 
     /// <summary>
