@@ -254,7 +254,6 @@ public static class SetupEndpoints
 
             var empresas = await empresaService.ObtenerEmpresasAsync();
             var results = new List<object>();
-            var totalClientes = 0;
             var errores = 0;
 
             foreach (var empresa in empresas)
@@ -264,7 +263,6 @@ public static class SetupEndpoints
                     logger.LogInformation("FORCE SYNC: Sincronizando empresa {EmpresaId}...", empresa.Id);
                     await syncEngine.ForceSyncAsync(empresa.Id);
                     results.Add(new { empresaId = empresa.Id, success = true });
-                    totalClientes++;
                     logger.LogInformation("FORCE SYNC: Empresa {EmpresaId} completada", empresa.Id);
                 }
                 catch (Exception ex)
