@@ -1,11 +1,3 @@
-using System.Net.Http;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Http.HttpResults;
-using Microsoft.AspNetCore.Routing;
-using Microsoft.Extensions.Logging;
-using System.Net.Http.Json;
-
 namespace CobranzaAgent.Api.Endpoints;
 
 /// <summary>

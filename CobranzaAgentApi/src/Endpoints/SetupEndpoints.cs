@@ -433,8 +433,6 @@ public static class SetupEndpoints
         });
     }
 
-    private record LinkRequest(string LinkCode);
-
     #endregion
 
     #region HTML/CSS/JS
